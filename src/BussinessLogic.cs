@@ -1,0 +1,465 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Data;
+using System.Data.OleDb;
+using System.Data.SqlClient;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+
+namespace BulkUploader
+{
+    internal partial class BussinessLogic
+    {
+        /// <summary>
+        /// Holds only the last staged sheet's table name, so the merge and drop steps in Main act
+        /// on that one table even when several sheets or files were staged.
+        /// </summary>
+        public static string TempTable;
+        public static string HostName = Environment.MachineName;
+        public static string ProcessingComments = string.Empty;
+        public static string ProcessingYear = Convert.ToString(DateTime.Now.Year);
+        public static string FileFolderPath = ConfigurationManager.AppSettings["FileFolderPath"].ToString();
+        /// <summary>
+        /// Input root is the configured folder with the current year appended directly, with no
+        /// separator, so FileFolderPath must end in a path separator.
+        /// </summary>
+        private static string ExcelFileFolderPath = FileFolderPath + ProcessingYear.ToString();
+        /// <summary>
+        /// Cleared when a country folder has no files; Main then skips the merge, drop and archive
+        /// steps for the whole run.
+        /// </summary>
+        public static bool IsNeedToInsertEntityMasterAccountDetailsToDB = true;
+        private static string FullExcelFileProcessedFolderPath = string.Empty;
+        private static string FullExcelFileUnProcessedFolderPath = string.Empty;
+        /// <summary>
+        /// Set per file inside the loop, so after staging it names the last file seen, which is the
+        /// file the archive and error moves copy.
+        /// </summary>
+        private static string fileFullPath = string.Empty;
+
+        static void Main(string[] args)
+        {
+            try
+            {
+                Console.WriteLine("Processing window start for the current Excel" + ProcessingYear);
+                Logger.WriteToFile("Processing window start for the current Excel" + ProcessingYear);
+
+                //Create Directory
+                CreateDirectory();
+
+                //call Prepare data
+                PrepareExcelsToInsert();
+
+                //Insert data to database
+                if (IsNeedToInsertEntityMasterAccountDetailsToDB)
+                {
+                    // Order matters: merge from the staging table first, then drop it, then
+                    // archive the file; dropping earlier would leave the procedure nothing to
+                    // read.
+                    InsertEntityMasterAccountDetailsToDB(HostName, TempTable);
+
+                    //Drop Table.
+                    DropTempTablesBlukInsert(TempTable);
+
+                    //Move file to Processed folder
+                    MoveFile(FullExcelFileProcessedFolderPath, fileFullPath);
+                    // Reached even when the merge or drop failed, because those methods log and
+                    // swallow their own exceptions.
+                    Console.WriteLine("Files have been created successfully  at.." + DateTime.Now.ToString());
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.WriteToFile("Error At: " + ex.ToString());
+                Console.WriteLine("Error at.." + ex.ToString());
+            }
+            Console.WriteLine("..................................................................... ");
+            Console.WriteLine("Press any key to exit the processing window ........... ");
+            // Blocks until a key is pressed, so an unattended scheduled run never exits on its
+            // own.
+            Console.ReadKey();
+        }
+
+        public static void PrepareExcelsToInsert()
+        {
+            try
+            {
+                Console.WriteLine("Start- Preparing  source excels to insert into database.......");
+                Logger.WriteToFile("Start- Preparing source excels to insert into database........");
+
+                // Once a missing folder is created, this stays false, so every later folder in the
+                // list is skipped for this run as well.
+                bool binitialization = true;
+                //Variables
+                string FullExcelFileFolderPath = string.Empty;
+                string CountryName = string.Empty;
+                string[] arrFolder;
+
+                string dt = DateTime.Now.Date.ToString("yyyyMMddHHmmss");
+
+                FullExcelFileFolderPath = string.Empty;
+                CountryName = DataAccess.GetBU_Configuration("FolderName");
+                // Splits on commas and spaces with empty entries dropped, so "A, B" yields two
+                // folder names and a folder name cannot contain a space.
+                arrFolder = CountryName.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                var arrCountryname = CountryName.Split(new[] { ',' });
+
+                foreach (string FolderName in arrFolder)
+                {
+                    // Always the current calendar year; it is recorded as the file year in the
+                    // upload log.
+                    int year = 0; year += DateTime.Now.Year;
+                    FullExcelFileFolderPath = string.Empty;
+                    FullExcelFileFolderPath = ExcelFileFolderPath + "\\" + FolderName;
+
+                    #region Check Process I/P file directories are available
+                    //Blank \ Query files folder Directory 
+                    if (!System.IO.Directory.Exists(FullExcelFileFolderPath))
+                    {
+                        System.IO.Directory.CreateDirectory(FullExcelFileFolderPath);
+                        Console.WriteLine(" Full Excel File Folder path was not exist, create path:  :" + FullExcelFileFolderPath + " at." + DateTime.Now.ToString());
+                        Logger.WriteToFile(" Full Excel File Folder path was not exist, create path:  :" + FullExcelFileFolderPath + " at." + DateTime.Now.ToString());
+                        binitialization = false;
+                        Console.WriteLine("kindly place the source files in respective path and start processing again..............................");
+                        Logger.WriteToFile("kindly place the source files in respective path and start processing again..............................");
+                    }
+                    #endregion
+
+                    #region Move I/P Folder files to Processing targeted folders
+                    // Folders that were just created are empty, so staging is skipped and the user
+                    // is told to place files and rerun.
+                    if (binitialization)
+                    {
+                        BulkInsertExcelToDB(ProcessingYear, year, FolderName, FullExcelFileFolderPath);
+                    }
+                    #endregion
+
+                }
+
+
+            }
+            catch (Exception ex)
+            {
+                Logger.WriteToFile("Exception at MainInsert :" + ex.ToString());
+                Console.WriteLine("Error at.." + ex.ToString());
+            }
+
+            Console.WriteLine("End- Preparing source excels to insert into database.......");
+            Logger.WriteToFile("End- Preparing source excels to insert into database.......");
+        }
+
+        /// <summary>
+        /// Insert excels to Sql tables for further processing
+        /// </summary>
+        /// <param name="ProcessingYear"></param>
+        /// <param name="FileYear"></param>
+        /// <param name="FolderName"></param>
+        /// <param name="ExcelFileFolderPath"></param>
+        public static void BulkInsertExcelToDB(string ProcessingYear, int FileYear, string FolderName, string ExcelFileFolderPath)
+        {
+            try
+            {
+                // Every file in the folder is read, including the processed and unprocessed
+                // archive folders' siblings; only files, not subfolders, are returned.
+                string FileFullPath = ExcelFileFolderPath;
+
+                SqlConnection conn = new SqlConnection();
+                conn.ConnectionString = ConfigurationManager.ConnectionStrings["Conn"].ToString();
+
+                DirectoryInfo source = new DirectoryInfo(FileFullPath);
+                FileInfo[] files = source.GetFiles();
+
+                int DeletingRow = 0;
+
+                if (files.Length > 0)
+                {
+                    //Iterating through all excel in a particular folder
+                    foreach (FileInfo file in files)
+                    {
+                        String ExcelName = "";
+
+                        fileFullPath = FileFullPath + "\\" + file.Name;
+
+                        //Creating connectionstring as per the excel extension
+                        string conStr = string.Empty;
+
+                        string extension = Path.GetExtension(fileFullPath);
+
+                        // Other extensions leave conStr empty, so opening the OLE DB connection
+                        // fails and the catch archives the file to the unprocessed folder.
+                        switch (extension)
+                        {
+
+                            case ".xls": //Excel 97-03
+                                conStr = ConfigurationManager.ConnectionStrings["Excel03ConString"]
+                                         .ConnectionString;
+                                // Replace removes every ".xls" in the name, not only the suffix.
+                                ExcelName = file.Name.Replace(".xls", "");
+                                break;
+
+                            case ".xlsx": //Excel 07
+                                conStr = ConfigurationManager.ConnectionStrings["Excel07ConString"]
+                                          .ConnectionString;
+                                ExcelName = file.Name.Replace(".xlsx", "");
+                                break;
+
+
+                        }
+
+                        #region Reading the file
+
+                        // The configured Excel connection strings must carry a {0} placeholder for
+                        // the workbook path.
+                        conStr = String.Format(conStr, fileFullPath);
+
+                        OleDbConnection connExcel = new OleDbConnection(conStr);
+
+                        // Row deletion runs at most once per folder, on the first file only, and
+                        // only when the DeletingRow setting is a positive integer.
+                        if (DeletingRow == 0 && Convert.ToInt32(ConfigurationManager.AppSettings["DeletingRow"]) > 0)
+                        {
+                            //Delete the excel Rows
+                            fnDeleteExcelRows(fileFullPath);
+                            DeletingRow++;
+                        }
+
+                        connExcel.Open();
+
+                        // Schema rows list sheets and named ranges; only names containing "$" are
+                        // treated as sheets.
+                        DataTable dt = connExcel.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, null);
+                        String sheetName = "";
+                        foreach (DataRow dr in dt.Rows)
+                        {
+                            String tableName = string.Empty;
+                            //Sheetname from excel as Table name in sql
+                            if (dr["TABLE_NAME"].ToString().Contains("$"))
+                            {
+                                sheetName = dr["TABLE_NAME"].ToString();
+                                OleDbCommand cmdExcel = new OleDbCommand("select  * from [" + sheetName + "]", connExcel);
+
+                                OleDbDataAdapter oda = new OleDbDataAdapter(cmdExcel);
+
+                                DataTable dt1 = new DataTable();
+
+                                oda.Fill(dt1);
+
+                                sheetName = sheetName.Replace("$", "");
+
+                                //Crreate Table Schema in sql based of Excel Sheet Column names.
+                                if (!(sheetName.Contains("FilterDatabase")))
+                                {
+                                    // Example: year 2024, folder IN, file Sales, sheet Q1 gives
+                                    // BU_TEMP_2024_IN_Sales_Q1. A rerun drops and recreates the
+                                    // same table.
+                                    tableName = "BU_TEMP_" + ProcessingYear + "_" + FolderName + "_" + ExcelName + "_" + sheetName;
+
+                                    //Set Temp table to global variable, which is use later 
+                                    TempTable = tableName;
+
+                                    // Closing brackets are doubled so the name stays one bracketed
+                                    // identifier; single quotes are doubled again for the N''
+                                    // literal inside OBJECT_ID.
+                                    string quotedTableName = tableName.Replace("]", "]]");
+
+                                    string sb = "";
+
+                                    sb += "IF EXISTS (SELECT * FROM sys.objects WHERE object_id = ";
+                                    sb += "OBJECT_ID(N'[dbo].[" + quotedTableName.Replace("'", "''") + "]') AND type in (N'U'))";
+                                    sb += "Drop Table [dbo].[" + quotedTableName + "]";
+                                    sb += "Create table [" + quotedTableName + "]";
+                                    sb += "(";
+                                    // Every column is NVarchar(max), so type conversion is left to
+                                    // the merge procedure. A sheet with no columns produces "()"
+                                    // and the CREATE fails.
+                                    for (int i = 0; i < dt1.Columns.Count; i++)
+                                    {
+                                        if (i != dt1.Columns.Count - 1)
+                                        {
+                                            sb += "[" + dt1.Columns[i].ColumnName.Replace("]", "]]") + "] NVarchar(max),";
+                                        }
+                                        else
+                                        {
+                                            sb += "[" + dt1.Columns[i].ColumnName.Replace("]", "]]") + "] NVarchar(max)";
+                                        }
+                                    }
+                                    sb += ")";
+
+                                    // The same connection object is opened and closed for each
+                                    // sheet; an exception between Open and Close leaves it open
+                                    // for the next file.
+                                    conn.Open();
+                                    SqlCommand CMD = new SqlCommand(sb, conn);
+                                    CMD.ExecuteNonQuery();
+
+                                    //Binding and changing the Table name
+                                    SqlBulkCopy bulkInsert = new SqlBulkCopy(conn);
+                                    bulkInsert.DestinationTableName = "[" + quotedTableName + "]";
+                                    bulkInsert.WriteToServer(dt1);
+
+                                    conn.Close();
+
+                                    //Insert Entry to BU_Uploader table
+                                    DataAccess.InsertBU_Uploader(ExcelName + "_" + sheetName, sheetName, tableName, FileYear, FolderName, ProcessingYear.ToString(), "0",
+                                                            0, ProcessingComments, HostName);
+
+                                    Console.WriteLine("[" + tableName + "] Done at.." + DateTime.Now.ToString());
+                                    Logger.WriteToFile("[" + tableName + "] Done at.." + DateTime.Now.ToString());
+
+                                }
+
+
+
+                            }
+
+
+
+
+
+                            #endregion
+                        }
+
+                    }
+
+                }
+
+                else
+                {
+                    // One empty folder disables merging for the whole run, even if other folders
+                    // were staged.
+                    IsNeedToInsertEntityMasterAccountDetailsToDB = false;
+                    Console.WriteLine(" Input File was not exist, create path:  :" + ExcelFileFolderPath + " at." + DateTime.Now.ToString());
+                    Logger.WriteToFile(" Input File was not exist, create path:  :" + ExcelFileFolderPath + " at." + DateTime.Now.ToString());
+                }
+            }
+            catch (Exception ex)
+            {
+                // Copies the current file to the unprocessed archive; staging stops at the first
+                // failing file and later files are not read.
+                MoveFile(FullExcelFileUnProcessedFolderPath, fileFullPath);
+                Logger.WriteToFile("Error At: " + ex.ToString());
+                Console.WriteLine("Error at.." + ex.ToString());
+            }
+
+        }
+
+        public static void InsertEntityMasterAccountDetailsToDB(string HostName, string TempTable)
+        {
+            try
+            {
+                Console.WriteLine("Start- Inserting Temp Table into Main Table.......");
+                Logger.WriteToFile("Start- Inserting Temp Table into Main Table........");
+
+                // Merges only the table named by TempTable, i.e. the last sheet staged.
+                DataAccess.InsertBU_DataMaster(HostName, TempTable);
+                Console.WriteLine("End- Inserting Temp Table into Main Table.......");
+                Logger.WriteToFile("End- Inserting Temp Table into Main Table........");
+            }
+            catch (Exception ex)
+            {
+                MoveFile(FullExcelFileUnProcessedFolderPath, fileFullPath);
+                Logger.WriteToFile("Error At: " + ex.ToString());
+                Console.WriteLine("Error at.." + ex.ToString());
+            }
+        }
+
+        public static void CreateDirectory()
+        {
+            try
+            {
+                Console.WriteLine("Start- Creating directory.......");
+                Logger.WriteToFile("Start- Creating directory.......");
+                string PrcoessedFilePath = DataAccess.GetBU_Configuration("PrcoessedFilePath");
+                string UnPrcoessedFilePath = DataAccess.GetBU_Configuration("UnPrcoessedFilePath");
+                FullExcelFileProcessedFolderPath = ExcelFileFolderPath + "\\" + PrcoessedFilePath;
+                FullExcelFileUnProcessedFolderPath = ExcelFileFolderPath + "\\" + UnPrcoessedFilePath;
+
+                //create
+                fnCreateDirectory(FullExcelFileProcessedFolderPath);
+                fnCreateDirectory(FullExcelFileUnProcessedFolderPath);
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("Error at.." + ex.ToString());
+                Logger.WriteToFile("Error At: " + ex.ToString());
+
+            }
+
+            Console.WriteLine("End- Creating directory.......");
+            Logger.WriteToFile("End- Creating directory.......");
+        }
+
+        /// <summary>
+        /// The parameter is ignored; the static TempTable field is dropped instead.
+        /// </summary>
+        public static void DropTempTablesBlukInsert(string ProcessingYear)
+        {
+            try
+            {
+                Console.WriteLine("Start- Droping Temp Table.......");
+                Logger.WriteToFile("Start- Droping Temp Table........");
+                DataAccess.DropICTempTableBulkInsert(TempTable);
+                Console.WriteLine("End- Droping Temp Table.......");
+                Logger.WriteToFile("End- Droping Temp Table........");
+            }
+            catch (Exception ex)
+            {
+                MoveFile(FullExcelFileUnProcessedFolderPath, fileFullPath);
+                Logger.WriteToFile("Error At: " + ex.ToString());
+                Console.WriteLine("Error at.." + ex.ToString());
+            }
+        }
+
+        private static void fnCreateDirectory(String strDestinationPath)
+        {
+            try
+            {
+                DirectoryInfo sourceInfo = new DirectoryInfo(strDestinationPath);
+                if (!(System.IO.Directory.Exists(sourceInfo.FullName)))
+                {
+                    System.IO.Directory.CreateDirectory(sourceInfo.FullName);
+                    Console.WriteLine(" Directory " + strDestinationPath + "has been created successfully at." + DateTime.Now.ToString());
+                    Logger.WriteToFile(" Directory" + strDestinationPath + "has been created successfully at." + DateTime.Now.ToString());
+                }
+            }
+            catch (Exception ex)
+            {
+                // Rethrowing this way resets the stack trace to this method.
+                throw ex;
+            }
+        }
+
+        private static void MoveFile(String strDestinationPath, String FullFile)
+        {
+            try
+            {
+                var fileInfo = new FileInfo(FullFile);
+                DirectoryInfo destinationInfo = new DirectoryInfo(strDestinationPath);
+
+                string timestamp = DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss");
+                // Each move goes under a per-second timestamp folder, so files archived in the
+                // same second share one folder.
+                string destinationpathWithtimestamp = destinationInfo.FullName + "\\" + timestamp;
+                if (!Directory.Exists(destinationpathWithtimestamp))
+                {
+                    Directory.CreateDirectory(destinationpathWithtimestamp);
+                }
+                if (fileInfo != null)
+                {
+                    // The file is copied, not moved, and an existing copy is overwritten; the
+                    // source stays in the input folder and is read again next run.
+                    fileInfo.CopyTo(Path.Combine(destinationpathWithtimestamp.ToString(), fileInfo.Name), true);
+                }
+                Console.WriteLine(" File has been moved to path " + strDestinationPath);
+                Logger.WriteToFile("  File has been moved to path" + strDestinationPath);
+            }
+            catch (Exception ex)
+            {
+                throw ex;
+            }
+        }
+
+    }
+}
