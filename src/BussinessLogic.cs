@@ -180,7 +180,7 @@ namespace BulkUploader
                     {
                         String ExcelName = "";
 
-                        fileFullPath = FileFullPath + "\\" + file.Name;
+                        fileFullPath = Path.Combine(FileFullPath, file.Name);
 
                         //Creating connectionstring as per the excel extension
                         string conStr = string.Empty;
