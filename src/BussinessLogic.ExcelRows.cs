@@ -23,17 +23,19 @@ namespace BulkUploader
             for (int i = 0; i < workbook.NumberOfSheets; i++)
             {
                 ISheet sheet = workbook.GetSheetAt(i);
+                int LastRow = sheet.LastRowNum;
                 for (int r = 0; r < DeletingRow; r++)
                 {
-                    IRow row = sheet.GetRow(r);
-                    if (row != null)
-                    {
-                        sheet.RemoveRow(row);
-                    }
+                    fnRemoveRow(sheet, r);
                 }
-                if (sheet.LastRowNum >= DeletingRow)
+                if (LastRow >= DeletingRow)
                 {
-                    sheet.ShiftRows(DeletingRow, sheet.LastRowNum, -DeletingRow);
+                    sheet.ShiftRows(DeletingRow, LastRow, -DeletingRow);
+                }
+                // In .xls workbooks the shift leaves the rows it vacated behind, empty.
+                for (int r = Math.Max(LastRow - DeletingRow + 1, DeletingRow); r <= LastRow; r++)
+                {
+                    fnRemoveRow(sheet, r);
                 }
             }
 
@@ -44,6 +46,15 @@ namespace BulkUploader
 
             Console.WriteLine("End- Deleting excel rows of " + FullFile + ".......");
             Logger.WriteToFile("End- Deleting excel rows of " + FullFile + ".......");
+        }
+
+        private static void fnRemoveRow(ISheet sheet, int RowIndex)
+        {
+            IRow row = sheet.GetRow(RowIndex);
+            if (row != null)
+            {
+                sheet.RemoveRow(row);
+            }
         }
     }
 }
