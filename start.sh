@@ -4,8 +4,8 @@
 # FileFolderPath (input/) is relative to. The stand-in stops when the program ends.
 set -e
 cd "$(dirname "$0")"
-dotnet build -v q -nologo src/BulkUploader.csproj
-dotnet build -v q -nologo stubs/SqlServer/SqlServer.csproj
+dotnet build -v q -nologo -clp:ErrorsOnly src/BulkUploader.csproj
+dotnet build -v q -nologo -clp:ErrorsOnly stubs/SqlServer/SqlServer.csproj
 dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll 1433 sql/BulkUploader.sql &
 server=$!
 trap 'kill $server' EXIT

@@ -13,10 +13,9 @@ namespace BulkUploader
     internal partial class BussinessLogic
     {
         /// <summary>
-        /// Holds only the last staged sheet's table name, so the merge and drop steps in Main act
-        /// on that one table even when several sheets or files were staged.
+        /// Every staging table the run created; Main merges, then drops each of them.
         /// </summary>
-        public static string TempTable;
+        public static List<string> TempTables = new List<string>();
         public static string HostName = Environment.MachineName;
         public static string ProcessingComments = string.Empty;
         public static string ProcessingYear = Convert.ToString(DateTime.Now.Year);
@@ -26,18 +25,17 @@ namespace BulkUploader
         /// separator, so FileFolderPath must end in a path separator.
         /// </summary>
         private static string ExcelFileFolderPath = FileFolderPath + ProcessingYear.ToString();
-        /// <summary>
-        /// Cleared when a country folder has no files; Main then skips the merge, drop and archive
-        /// steps for the whole run.
-        /// </summary>
         public static bool IsNeedToInsertEntityMasterAccountDetailsToDB = true;
         private static string FullExcelFileProcessedFolderPath = string.Empty;
         private static string FullExcelFileUnProcessedFolderPath = string.Empty;
         /// <summary>
-        /// Set per file inside the loop, so after staging it names the last file seen, which is the
-        /// file the archive and error moves copy.
+        /// Set per file inside the loop; it names the file that the error moves archive.
         /// </summary>
         private static string fileFullPath = string.Empty;
+        /// <summary>
+        /// Every workbook whose sheets were all staged; Main moves each to the Processed folder.
+        /// </summary>
+        private static List<string> StagedFiles = new List<string>();
 
         static void Main(string[] args)
         {
@@ -55,16 +53,25 @@ namespace BulkUploader
                 //Insert data to database
                 if (IsNeedToInsertEntityMasterAccountDetailsToDB)
                 {
-                    // Order matters: merge from the staging table first, then drop it, then
-                    // archive the file; dropping earlier would leave the procedure nothing to
+                    // Order matters: merge from the staging tables first, then drop them, then
+                    // archive the files; dropping earlier would leave the procedure nothing to
                     // read.
-                    InsertEntityMasterAccountDetailsToDB(HostName, TempTable);
+                    foreach (string TempTable in TempTables)
+                    {
+                        InsertEntityMasterAccountDetailsToDB(HostName, TempTable);
+                    }
 
                     //Drop Table.
-                    DropTempTablesBlukInsert(TempTable);
+                    foreach (string TempTable in TempTables)
+                    {
+                        DropTempTablesBlukInsert(TempTable);
+                    }
 
                     //Move file to Processed folder
-                    MoveFile(FullExcelFileProcessedFolderPath, fileFullPath);
+                    foreach (string StagedFile in StagedFiles)
+                    {
+                        MoveFile(FullExcelFileProcessedFolderPath, StagedFile);
+                    }
                     // Reached even when the merge or drop failed, because those methods log and
                     // swallow their own exceptions.
                     Console.WriteLine("Files have been created successfully  at.." + DateTime.Now.ToString());
@@ -89,9 +96,6 @@ namespace BulkUploader
                 Console.WriteLine("Start- Preparing  source excels to insert into database.......");
                 Logger.WriteToFile("Start- Preparing source excels to insert into database........");
 
-                // Once a missing folder is created, this stays false, so every later folder in the
-                // list is skipped for this run as well.
-                bool binitialization = true;
                 //Variables
                 string FullExcelFileFolderPath = string.Empty;
                 string CountryName = string.Empty;
@@ -111,6 +115,7 @@ namespace BulkUploader
                     // Always the current calendar year; it is recorded as the file year in the
                     // upload log.
                     int year = 0; year += DateTime.Now.Year;
+                    bool binitialization = true;
                     FullExcelFileFolderPath = string.Empty;
                     FullExcelFileFolderPath = ExcelFileFolderPath + "\\" + FolderName;
 
@@ -171,8 +176,6 @@ namespace BulkUploader
                 DirectoryInfo source = new DirectoryInfo(FileFullPath);
                 FileInfo[] files = source.GetFiles();
 
-                int DeletingRow = 0;
-
                 if (files.Length > 0)
                 {
                     //Iterating through all excel in a particular folder
@@ -216,13 +219,12 @@ namespace BulkUploader
 
                         OleDbConnection connExcel = new OleDbConnection(conStr);
 
-                        // Row deletion runs at most once per folder, on the first file only, and
-                        // only when the DeletingRow setting is a positive integer.
-                        if (DeletingRow == 0 && Convert.ToInt32(ConfigurationManager.AppSettings["DeletingRow"]) > 0)
+                        // Row deletion runs on every file when the DeletingRow setting is a positive
+                        // integer.
+                        if (Convert.ToInt32(ConfigurationManager.AppSettings["DeletingRow"]) > 0)
                         {
                             //Delete the excel Rows
                             fnDeleteExcelRows(fileFullPath);
-                            DeletingRow++;
                         }
 
                         connExcel.Open();
@@ -257,7 +259,7 @@ namespace BulkUploader
                                     tableName = "BU_TEMP_" + ProcessingYear + "_" + FolderName + "_" + ExcelName + "_" + sheetName;
 
                                     //Set Temp table to global variable, which is use later 
-                                    TempTable = tableName;
+                                    TempTables.Add(tableName);
 
                                     // Closing brackets are doubled so the name stays one bracketed
                                     // identifier; single quotes are doubled again for the N''
@@ -321,22 +323,20 @@ namespace BulkUploader
                             #endregion
                         }
 
+                        StagedFiles.Add(fileFullPath);
                     }
 
                 }
 
                 else
                 {
-                    // One empty folder disables merging for the whole run, even if other folders
-                    // were staged.
-                    IsNeedToInsertEntityMasterAccountDetailsToDB = false;
                     Console.WriteLine(" Input File was not exist, create path:  :" + ExcelFileFolderPath + " at." + DateTime.Now.ToString());
                     Logger.WriteToFile(" Input File was not exist, create path:  :" + ExcelFileFolderPath + " at." + DateTime.Now.ToString());
                 }
             }
             catch (Exception ex)
             {
-                // Copies the current file to the unprocessed archive; staging stops at the first
+                // Moves the current file to the unprocessed archive; staging stops at the first
                 // failing file and later files are not read.
                 MoveFile(FullExcelFileUnProcessedFolderPath, fileFullPath);
                 Logger.WriteToFile("Error At: " + ex.ToString());
@@ -352,7 +352,6 @@ namespace BulkUploader
                 Console.WriteLine("Start- Inserting Temp Table into Main Table.......");
                 Logger.WriteToFile("Start- Inserting Temp Table into Main Table........");
 
-                // Merges only the table named by TempTable, i.e. the last sheet staged.
                 DataAccess.InsertBU_DataMaster(HostName, TempTable);
                 Console.WriteLine("End- Inserting Temp Table into Main Table.......");
                 Logger.WriteToFile("End- Inserting Temp Table into Main Table........");
@@ -391,10 +390,7 @@ namespace BulkUploader
             Logger.WriteToFile("End- Creating directory.......");
         }
 
-        /// <summary>
-        /// The parameter is ignored; the static TempTable field is dropped instead.
-        /// </summary>
-        public static void DropTempTablesBlukInsert(string ProcessingYear)
+        public static void DropTempTablesBlukInsert(string TempTable)
         {
             try
             {
@@ -448,9 +444,8 @@ namespace BulkUploader
                 }
                 if (fileInfo != null)
                 {
-                    // The file is copied, not moved, and an existing copy is overwritten; the
-                    // source stays in the input folder and is read again next run.
-                    fileInfo.CopyTo(Path.Combine(destinationpathWithtimestamp.ToString(), fileInfo.Name), true);
+                    // The file is moved, replacing one of the same name there.
+                    fileInfo.MoveTo(Path.Combine(destinationpathWithtimestamp.ToString(), fileInfo.Name), true);
                 }
                 Console.WriteLine(" File has been moved to path " + strDestinationPath);
                 Logger.WriteToFile("  File has been moved to path" + strDestinationPath);
