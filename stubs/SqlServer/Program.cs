@@ -131,8 +131,10 @@ static class Program
             switch (Procedures.Contains(procedure) ? procedure.ToUpperInvariant() : "")
             {
                 case "USP_BU_CONFIGURATION_GET":
-                    results.Add((new List<string> { "ConfigurationValue" }, Find("BU_Configuration").Rows
-                        .Where(r => r[0] == parameters["@ConfigurationName"]).Select(r => new[] { r[1] }).ToList()));
+                    Table configuration = Find("BU_Configuration");
+                    int key = configuration.Columns.IndexOf("ConfigurationName"), value = configuration.Columns.IndexOf("ConfigurationValue");
+                    results.Add((new List<string> { "ConfigurationValue" }, configuration.Rows
+                        .Where(r => string.Equals(r[key], parameters["@ConfigurationName"], StringComparison.OrdinalIgnoreCase)).Select(r => new[] { r[value] }).ToList()));
                     break;
                 case "USP_BU_UPLOADER_INSERT":
                     Find("BU_Uploader").Insert(c => parameters.GetValueOrDefault("@" + c));
