@@ -30,7 +30,7 @@ class SqlError : Exception
 
 static class Program
 {
-    const string Name = @"\[((?:[^\]]|\]\])+)\]";
+    public const string Name = @"\[((?:[^\]]|\]\])+)\]";
     static readonly Dictionary<string, Table> Tables = new Dictionary<string, Table>(StringComparer.OrdinalIgnoreCase);
     static readonly HashSet<string> Procedures = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     static readonly JsonSerializerOptions Json = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
@@ -55,7 +55,7 @@ static class Program
         }
     }
 
-    static string Unquote(string name) => name.Replace("]]", "]");
+    public static string Unquote(string name) => name.Replace("]]", "]");
 
     static Table Find(string name) =>
         Tables.TryGetValue(name ?? "", out Table table) ? table : throw new SqlError(208, "Invalid object name '" + name + "'.");
@@ -208,7 +208,6 @@ class Session
                 Send(output.ToArray());
             }
         }
-        catch (EndOfStreamException) { }
         catch (IOException) { }
     }
 
@@ -232,9 +231,9 @@ class Session
             case 0x01: // SQL batch
                 SkipHeaders();
                 string sql = Encoding.Unicode.GetString(data, pos, data.Length - pos);
-                Match bulk = Regex.Match(sql, @"^\s*insert bulk \[((?:[^\]]|\]\])+)\]", RegexOptions.IgnoreCase);
+                Match bulk = Regex.Match(sql, @"^\s*insert bulk " + Program.Name, RegexOptions.IgnoreCase);
                 var results = Program.Execute(sql);
-                if (bulk.Success) bulkTable = bulk.Groups[1].Value.Replace("]]", "]");
+                if (bulk.Success) bulkTable = Program.Unquote(bulk.Groups[1].Value);
                 Results(w, results, 0xFD);
                 Done(w, 0xFD, 0, 0);
                 break;
