@@ -33,9 +33,14 @@ namespace BulkUploader
         /// </summary>
         private static string fileFullPath = string.Empty;
         /// <summary>
-        /// Every workbook whose sheets were all staged; Main moves each to the Processed folder.
+        /// Every workbook whose sheets were all staged; one whose merge fails is taken out, and Main
+        /// moves the rest to the Processed folder.
         /// </summary>
         private static List<string> StagedFiles = new List<string>();
+        /// <summary>
+        /// The workbook each staging table came from; a failed merge archives it as unprocessed.
+        /// </summary>
+        private static Dictionary<string, string> TempTableFiles = new Dictionary<string, string>();
 
         static void Main(string[] args)
         {
@@ -181,149 +186,163 @@ namespace BulkUploader
                     //Iterating through all excel in a particular folder
                     foreach (FileInfo file in files)
                     {
-                        String ExcelName = "";
-
-                        fileFullPath = Path.Combine(FileFullPath, file.Name);
-
-                        //Creating connectionstring as per the excel extension
-                        string conStr = string.Empty;
-
-                        string extension = Path.GetExtension(fileFullPath);
-
-                        // Other extensions leave conStr empty, so opening the OLE DB connection
-                        // fails and the catch archives the file to the unprocessed folder.
-                        switch (extension)
+                        try
                         {
+                            String ExcelName = "";
 
-                            case ".xls": //Excel 97-03
-                                conStr = ConfigurationManager.ConnectionStrings["Excel03ConString"]
-                                         .ConnectionString;
-                                // Replace removes every ".xls" in the name, not only the suffix.
-                                ExcelName = file.Name.Replace(".xls", "");
-                                break;
+                            fileFullPath = Path.Combine(FileFullPath, file.Name);
 
-                            case ".xlsx": //Excel 07
-                                conStr = ConfigurationManager.ConnectionStrings["Excel07ConString"]
-                                          .ConnectionString;
-                                ExcelName = file.Name.Replace(".xlsx", "");
-                                break;
+                            //Creating connectionstring as per the excel extension
+                            string conStr = string.Empty;
 
+                            string extension = Path.GetExtension(fileFullPath).ToLower();
 
-                        }
-
-                        #region Reading the file
-
-                        // The configured Excel connection strings must carry a {0} placeholder for
-                        // the workbook path.
-                        conStr = String.Format(conStr, fileFullPath);
-
-                        OleDbConnection connExcel = new OleDbConnection(conStr);
-
-                        // Row deletion runs on every file when the DeletingRow setting is a positive
-                        // integer.
-                        if (Convert.ToInt32(ConfigurationManager.AppSettings["DeletingRow"]) > 0)
-                        {
-                            //Delete the excel Rows
-                            fnDeleteExcelRows(fileFullPath);
-                        }
-
-                        connExcel.Open();
-
-                        // Schema rows list sheets and named ranges; only names containing "$" are
-                        // treated as sheets.
-                        DataTable dt = connExcel.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, null);
-                        String sheetName = "";
-                        foreach (DataRow dr in dt.Rows)
-                        {
-                            String tableName = string.Empty;
-                            //Sheetname from excel as Table name in sql
-                            if (dr["TABLE_NAME"].ToString().Contains("$"))
+                            // Other extensions leave conStr empty, so opening the OLE DB connection
+                            // fails and the catch archives the file to the unprocessed folder.
+                            switch (extension)
                             {
-                                sheetName = dr["TABLE_NAME"].ToString();
-                                OleDbCommand cmdExcel = new OleDbCommand("select  * from [" + sheetName + "]", connExcel);
 
-                                OleDbDataAdapter oda = new OleDbDataAdapter(cmdExcel);
+                                case ".xls": //Excel 97-03
+                                    conStr = ConfigurationManager.ConnectionStrings["Excel03ConString"]
+                                             .ConnectionString;
+                                    // Replace removes every ".xls" in the name, not only the suffix.
+                                    ExcelName = file.Name.Replace(".xls", "", StringComparison.OrdinalIgnoreCase);
+                                    break;
 
-                                DataTable dt1 = new DataTable();
+                                case ".xlsx": //Excel 07
+                                    conStr = ConfigurationManager.ConnectionStrings["Excel07ConString"]
+                                              .ConnectionString;
+                                    ExcelName = file.Name.Replace(".xlsx", "", StringComparison.OrdinalIgnoreCase);
+                                    break;
 
-                                oda.Fill(dt1);
 
-                                sheetName = sheetName.Replace("$", "");
+                            }
 
-                                //Crreate Table Schema in sql based of Excel Sheet Column names.
-                                if (!(sheetName.Contains("FilterDatabase")))
+                            #region Reading the file
+
+                            // The configured Excel connection strings must carry a {0} placeholder for
+                            // the workbook path.
+                            conStr = String.Format(conStr, fileFullPath);
+
+                            // Disposed when the file is done or fails, which releases the workbook.
+                            using OleDbConnection connExcel = new OleDbConnection(conStr);
+
+                            // Row deletion runs on every file when the DeletingRow setting is a positive
+                            // integer.
+                            if (Convert.ToInt32(ConfigurationManager.AppSettings["DeletingRow"]) > 0)
+                            {
+                                //Delete the excel Rows
+                                fnDeleteExcelRows(fileFullPath);
+                            }
+
+                            connExcel.Open();
+
+                            // Schema rows list sheets and named ranges; only names containing "$" are
+                            // treated as sheets.
+                            DataTable dt = connExcel.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, null);
+                            String sheetName = "";
+                            foreach (DataRow dr in dt.Rows)
+                            {
+                                String tableName = string.Empty;
+                                //Sheetname from excel as Table name in sql
+                                if (dr["TABLE_NAME"].ToString().Contains("$"))
                                 {
-                                    // Example: year 2024, folder IN, file Sales, sheet Q1 gives
-                                    // BU_TEMP_2024_IN_Sales_Q1. A rerun drops and recreates the
-                                    // same table.
-                                    tableName = "BU_TEMP_" + ProcessingYear + "_" + FolderName + "_" + ExcelName + "_" + sheetName;
+                                    sheetName = dr["TABLE_NAME"].ToString();
+                                    OleDbCommand cmdExcel = new OleDbCommand("select  * from [" + sheetName + "]", connExcel);
 
-                                    //Set Temp table to global variable, which is use later 
-                                    TempTables.Add(tableName);
+                                    OleDbDataAdapter oda = new OleDbDataAdapter(cmdExcel);
 
-                                    // Closing brackets are doubled so the name stays one bracketed
-                                    // identifier; single quotes are doubled again for the N''
-                                    // literal inside OBJECT_ID.
-                                    string quotedTableName = tableName.Replace("]", "]]");
+                                    DataTable dt1 = new DataTable();
 
-                                    string sb = "";
+                                    oda.Fill(dt1);
 
-                                    sb += "IF EXISTS (SELECT * FROM sys.objects WHERE object_id = ";
-                                    sb += "OBJECT_ID(N'[dbo].[" + quotedTableName.Replace("'", "''") + "]') AND type in (N'U'))";
-                                    sb += "Drop Table [dbo].[" + quotedTableName + "]";
-                                    sb += "Create table [" + quotedTableName + "]";
-                                    sb += "(";
-                                    // Every column is NVarchar(max), so type conversion is left to
-                                    // the merge procedure. A sheet with no columns produces "()"
-                                    // and the CREATE fails.
-                                    for (int i = 0; i < dt1.Columns.Count; i++)
+                                    sheetName = sheetName.Replace("$", "");
+
+                                    //Crreate Table Schema in sql based of Excel Sheet Column names.
+                                    if (!(sheetName.Contains("FilterDatabase")))
                                     {
-                                        if (i != dt1.Columns.Count - 1)
+                                        // Example: year 2024, folder IN, file Sales, sheet Q1 gives
+                                        // BU_TEMP_2024_IN_Sales_Q1. A rerun drops and recreates the
+                                        // same table.
+                                        tableName = "BU_TEMP_" + ProcessingYear + "_" + FolderName + "_" + ExcelName + "_" + sheetName;
+
+                                        //Set Temp table to global variable, which is use later 
+                                        TempTables.Add(tableName);
+                                        TempTableFiles[tableName] = fileFullPath;
+
+                                        // Closing brackets are doubled so the name stays one bracketed
+                                        // identifier; single quotes are doubled again for the N''
+                                        // literal inside OBJECT_ID.
+                                        string quotedTableName = tableName.Replace("]", "]]");
+
+                                        string sb = "";
+
+                                        sb += "IF EXISTS (SELECT * FROM sys.objects WHERE object_id = ";
+                                        sb += "OBJECT_ID(N'[dbo].[" + quotedTableName.Replace("'", "''") + "]') AND type in (N'U'))";
+                                        sb += "Drop Table [dbo].[" + quotedTableName + "]";
+                                        sb += "Create table [" + quotedTableName + "]";
+                                        sb += "(";
+                                        // Every column is NVarchar(max), so type conversion is left to
+                                        // the merge procedure. A sheet with no columns produces "()"
+                                        // and the CREATE fails.
+                                        for (int i = 0; i < dt1.Columns.Count; i++)
                                         {
-                                            sb += "[" + dt1.Columns[i].ColumnName.Replace("]", "]]") + "] NVarchar(max),";
+                                            if (i != dt1.Columns.Count - 1)
+                                            {
+                                                sb += "[" + dt1.Columns[i].ColumnName.Replace("]", "]]") + "] NVarchar(max),";
+                                            }
+                                            else
+                                            {
+                                                sb += "[" + dt1.Columns[i].ColumnName.Replace("]", "]]") + "] NVarchar(max)";
+                                            }
                                         }
-                                        else
-                                        {
-                                            sb += "[" + dt1.Columns[i].ColumnName.Replace("]", "]]") + "] NVarchar(max)";
-                                        }
+                                        sb += ")";
+
+                                        // The same connection object is opened and closed for each
+                                        // sheet; after an exception between Open and Close the file's
+                                        // catch closes it.
+                                        conn.Open();
+                                        SqlCommand CMD = new SqlCommand(sb, conn);
+                                        CMD.ExecuteNonQuery();
+
+                                        //Binding and changing the Table name
+                                        SqlBulkCopy bulkInsert = new SqlBulkCopy(conn);
+                                        bulkInsert.DestinationTableName = "[" + quotedTableName + "]";
+                                        bulkInsert.WriteToServer(dt1);
+
+                                        conn.Close();
+
+                                        //Insert Entry to BU_Uploader table
+                                        DataAccess.InsertBU_Uploader(ExcelName + "_" + sheetName, sheetName, tableName, FileYear, FolderName, ProcessingYear.ToString(), "0",
+                                                                0, ProcessingComments, HostName);
+
+                                        Console.WriteLine("[" + tableName + "] Done at.." + DateTime.Now.ToString());
+                                        Logger.WriteToFile("[" + tableName + "] Done at.." + DateTime.Now.ToString());
+
                                     }
-                                    sb += ")";
 
-                                    // The same connection object is opened and closed for each
-                                    // sheet; an exception between Open and Close leaves it open
-                                    // for the next file.
-                                    conn.Open();
-                                    SqlCommand CMD = new SqlCommand(sb, conn);
-                                    CMD.ExecuteNonQuery();
 
-                                    //Binding and changing the Table name
-                                    SqlBulkCopy bulkInsert = new SqlBulkCopy(conn);
-                                    bulkInsert.DestinationTableName = "[" + quotedTableName + "]";
-                                    bulkInsert.WriteToServer(dt1);
-
-                                    conn.Close();
-
-                                    //Insert Entry to BU_Uploader table
-                                    DataAccess.InsertBU_Uploader(ExcelName + "_" + sheetName, sheetName, tableName, FileYear, FolderName, ProcessingYear.ToString(), "0",
-                                                            0, ProcessingComments, HostName);
-
-                                    Console.WriteLine("[" + tableName + "] Done at.." + DateTime.Now.ToString());
-                                    Logger.WriteToFile("[" + tableName + "] Done at.." + DateTime.Now.ToString());
 
                                 }
 
 
 
+
+
+                                #endregion
                             }
 
-
-
-
-
-                            #endregion
+                            StagedFiles.Add(fileFullPath);
                         }
-
-                        StagedFiles.Add(fileFullPath);
+                        catch (Exception ex)
+                        {
+                            // Moves the failing file to the unprocessed archive; the folder's later
+                            // files are still read.
+                            conn.Close();
+                            MoveFile(FullExcelFileUnProcessedFolderPath, fileFullPath);
+                            Logger.WriteToFile("Error At: " + ex.ToString());
+                            Console.WriteLine("Error at.." + ex.ToString());
+                        }
                     }
 
                 }
@@ -336,8 +355,8 @@ namespace BulkUploader
             }
             catch (Exception ex)
             {
-                // Moves the current file to the unprocessed archive; staging stops at the first
-                // failing file and later files are not read.
+                // Reached when the folder can't be listed or a failing file can't be moved; the
+                // current file goes to the unprocessed archive and later files are not read.
                 MoveFile(FullExcelFileUnProcessedFolderPath, fileFullPath);
                 Logger.WriteToFile("Error At: " + ex.ToString());
                 Console.WriteLine("Error at.." + ex.ToString());
@@ -358,7 +377,12 @@ namespace BulkUploader
             }
             catch (Exception ex)
             {
-                MoveFile(FullExcelFileUnProcessedFolderPath, fileFullPath);
+                // The table's workbook goes to the unprocessed archive instead of the processed one.
+                fileFullPath = TempTableFiles[TempTable];
+                if (StagedFiles.Remove(fileFullPath))
+                {
+                    MoveFile(FullExcelFileUnProcessedFolderPath, fileFullPath);
+                }
                 Logger.WriteToFile("Error At: " + ex.ToString());
                 Console.WriteLine("Error at.." + ex.ToString());
             }
@@ -383,7 +407,8 @@ namespace BulkUploader
             {
                 Console.WriteLine("Error at.." + ex.ToString());
                 Logger.WriteToFile("Error At: " + ex.ToString());
-
+                // Without the archive folders nothing may be staged, so the run stops here.
+                throw;
             }
 
             Console.WriteLine("End- Creating directory.......");

@@ -36,11 +36,11 @@ namespace BulkUploader
                 // code to gramt access to folder
                 DirectoryInfo dInfo = new DirectoryInfo(strFilePath);
                 DirectorySecurity dSecurity = dInfo.GetAccessControl();
-                dSecurity.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.FullControl, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.NoPropagateInherit, AccessControlType.Allow));
+                dSecurity.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User, FileSystemRights.FullControl, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.NoPropagateInherit, AccessControlType.Allow));
                 dInfo.SetAccessControl(dSecurity);
                 //*******************************************************************************************************************
 
-                StreamWriter sw = new StreamWriter(strFilePath, false);
+                using StreamWriter sw = new StreamWriter(strFilePath, false);
 
                 //*******************************************************************************************************************              
                 ////headers    

@@ -40,9 +40,9 @@ namespace BulkUploader
             {
                 Logger.WriteToFile("Error At: " + ex.ToString());
                 Console.WriteLine("Error at.." + ex.ToString());
+                throw;
             }
-            // Throws when the lookup failed or returned no rows, since any error above leaves the
-            // table empty.
+            // Throws when the lookup returned no rows.
             return dt.Rows[0][0].ToString();
         }
 
@@ -115,6 +115,8 @@ namespace BulkUploader
             {
                 Logger.WriteToFile("Error At: " + ex.ToString());
                 Console.WriteLine("Error at.." + ex.ToString());
+                // The caller must not take the table as merged.
+                throw;
             }
         }
 

@@ -23,20 +23,13 @@ namespace BulkUploader
 
                 using (StreamWriter writer = new StreamWriter(logFile, true))
                 {
-                    // The text is used as a format string with the timestamp as {0}; braces in a
-                    // message, such as those in some exception text, throw a FormatException.
-                    writer.WriteLine(String.Format(text, DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss tt")));
+                    writer.WriteLine(text);
                     writer.Close();
                 }
 
-                // Deletes only days 25 through 31 ago, so logs are pruned only if something is
-                // logged within that week-long window after they age out.
-                for (int i = 0; i < 7; i++)
+                foreach (var logFileToDelete in Directory.GetFiles(folderPath, "ExcelLog_*.txt"))
                 {
-                    var dtDelete = DateTime.Now;
-                    dtDelete = dtDelete.AddDays(-(Days_To_Clean_Log_Count + i));
-                    var logFileToDelete = Path.Combine(folderPath, "ExcelLog_" + dtDelete.ToString("dd-MM-yyyy") + ".txt");
-                    if (File.Exists(logFileToDelete))
+                    if (File.GetLastWriteTime(logFileToDelete) < DateTime.Now.AddDays(-Days_To_Clean_Log_Count))
                     {
                         string fileName = Path.GetFileName(logFileToDelete);
                         File.Delete(logFileToDelete);
@@ -46,12 +39,18 @@ namespace BulkUploader
             catch (Exception ex)
             {
                 text = "Exception in WriteToFile :" + ex.GetType().ToString();
-                // If the failure came before logFile was set, this writer throws from the catch
-                // block.
-                using (StreamWriter writer = new StreamWriter(logFile, true))
+                try
                 {
-                    writer.WriteLine(String.Format(text, DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss tt")));
-                    writer.Close();
+                    using (StreamWriter writer = new StreamWriter(logFile, true))
+                    {
+                        writer.WriteLine(String.Format(text, DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss tt")));
+                        writer.Close();
+                    }
+                }
+                catch (Exception)
+                {
+                    // The log can't be written at all; the caller goes on without it.
+                    Console.WriteLine(text);
                 }
             }
         }

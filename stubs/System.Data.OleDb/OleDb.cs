@@ -14,7 +14,7 @@ namespace System.Data.OleDb
         public static readonly Guid Tables = new Guid("c8b52229-5cf3-11ce-ade5-00aa0044773d");
     }
 
-    public class OleDbConnection
+    public class OleDbConnection : IDisposable
     {
         private readonly string connectionString;
         internal IWorkbook Workbook;
@@ -32,6 +32,11 @@ namespace System.Data.OleDb
             }
             var builder = new DbConnectionStringBuilder { ConnectionString = connectionString };
             Workbook = WorkbookFactory.Create(new MemoryStream(File.ReadAllBytes((string)builder["Data Source"])));
+        }
+
+        public void Dispose()
+        {
+            Workbook = null;
         }
 
         public DataTable GetOleDbSchemaTable(Guid schema, object[] restrictions)

@@ -61,13 +61,14 @@ sealed class UploadRun : IDisposable
         workbook.Write(stream);
     }
 
-    // Copies the built program beside the input folder, sets DeletingRow and the port, and runs it to
-    // its "Press any key" prompt, where Console.ReadKey ends it, since its input is redirected.
-    public void Program(int deletingRow)
+    // Copies the built program, without the logs of earlier starts, beside the input folder, sets
+    // DeletingRow, the merge procedure and the port, and runs it to its "Press any key" prompt, where
+    // Console.ReadKey ends it, since its input is redirected.
+    public void Program(int deletingRow, string masterTablesProcedureName = "USP_BU_DataMaster_Insert")
     {
         string app = Path.Combine(Work, "app");
         string built = Path.Combine(Root, "src", "bin", Configuration, "net10.0");
-        foreach (string file in Directory.GetFiles(built, "*", SearchOption.AllDirectories))
+        foreach (string file in Directory.GetFiles(built, "*", SearchOption.AllDirectories).Where(f => !Path.GetRelativePath(built, f).StartsWith("log\\")))
         {
             string target = Path.Combine(app, Path.GetRelativePath(built, file));
             Directory.CreateDirectory(Path.GetDirectoryName(target));
@@ -76,6 +77,7 @@ sealed class UploadRun : IDisposable
         string configPath = Path.Combine(app, "BulkUploader.dll.config");
         XDocument config = XDocument.Load(configPath);
         config.Descendants("add").Single(e => (string)e.Attribute("key") == "DeletingRow").SetAttributeValue("value", deletingRow);
+        config.Descendants("add").Single(e => (string)e.Attribute("key") == "MasterTablesProcedureName").SetAttributeValue("value", masterTablesProcedureName);
         XElement conn = config.Descendants("add").Single(e => (string)e.Attribute("name") == "Conn");
         conn.SetAttributeValue("connectionString", ((string)conn.Attribute("connectionString")).Replace("1433", port.ToString()));
         config.Save(configPath);
