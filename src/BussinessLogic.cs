@@ -106,22 +106,17 @@ namespace BulkUploader
                 string CountryName = string.Empty;
                 string[] arrFolder;
 
-                string dt = DateTime.Now.Date.ToString("yyyyMMddHHmmss");
-
-                FullExcelFileFolderPath = string.Empty;
                 CountryName = DataAccess.GetBU_Configuration("FolderName");
                 // Splits on commas and spaces with empty entries dropped, so "A, B" yields two
                 // folder names and a folder name cannot contain a space.
                 arrFolder = CountryName.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                var arrCountryname = CountryName.Split(new[] { ',' });
 
                 foreach (string FolderName in arrFolder)
                 {
                     // Always the current calendar year; it is recorded as the file year in the
                     // upload log.
-                    int year = 0; year += DateTime.Now.Year;
+                    int year = DateTime.Now.Year;
                     bool binitialization = true;
-                    FullExcelFileFolderPath = string.Empty;
                     FullExcelFileFolderPath = ExcelFileFolderPath + "\\" + FolderName;
 
                     #region Check Process I/P file directories are available

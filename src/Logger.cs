@@ -31,7 +31,6 @@ namespace BulkUploader
                 {
                     if (File.GetLastWriteTime(logFileToDelete) < DateTime.Now.AddDays(-Days_To_Clean_Log_Count))
                     {
-                        string fileName = Path.GetFileName(logFileToDelete);
                         File.Delete(logFileToDelete);
                     }
                 }
