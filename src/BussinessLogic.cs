@@ -24,7 +24,7 @@ namespace BulkUploader
         /// Input root is the configured folder with the current year appended directly, with no
         /// separator, so FileFolderPath must end in a path separator.
         /// </summary>
-        private static string ExcelFileFolderPath = FileFolderPath + ProcessingYear.ToString();
+        private static string ExcelFileFolderPath = FileFolderPath + ProcessingYear;
         public static bool IsNeedToInsertEntityMasterAccountDetailsToDB = true;
         private static string FullExcelFileProcessedFolderPath = string.Empty;
         private static string FullExcelFileUnProcessedFolderPath = string.Empty;
@@ -168,12 +168,10 @@ namespace BulkUploader
             {
                 // Every file in the folder is read, including the processed and unprocessed
                 // archive folders' siblings; only files, not subfolders, are returned.
-                string FileFullPath = ExcelFileFolderPath;
-
                 SqlConnection conn = new SqlConnection();
                 conn.ConnectionString = ConfigurationManager.ConnectionStrings["Conn"].ToString();
 
-                DirectoryInfo source = new DirectoryInfo(FileFullPath);
+                DirectoryInfo source = new DirectoryInfo(ExcelFileFolderPath);
                 FileInfo[] files = source.GetFiles();
 
                 if (files.Length > 0)
@@ -185,7 +183,7 @@ namespace BulkUploader
                         {
                             String ExcelName = "";
 
-                            fileFullPath = Path.Combine(FileFullPath, file.Name);
+                            fileFullPath = Path.Combine(ExcelFileFolderPath, file.Name);
 
                             //Creating connectionstring as per the excel extension
                             string conStr = string.Empty;
@@ -308,7 +306,7 @@ namespace BulkUploader
                                         conn.Close();
 
                                         //Insert Entry to BU_Uploader table
-                                        DataAccess.InsertBU_Uploader(ExcelName + "_" + sheetName, sheetName, tableName, FileYear, FolderName, ProcessingYear.ToString(), "0",
+                                        DataAccess.InsertBU_Uploader(ExcelName + "_" + sheetName, sheetName, tableName, FileYear, FolderName, ProcessingYear, "0",
                                                                 0, ProcessingComments, HostName);
 
                                         Console.WriteLine("[" + tableName + "] Done at.." + DateTime.Now.ToString());
@@ -465,7 +463,7 @@ namespace BulkUploader
                 if (fileInfo != null)
                 {
                     // The file is moved, replacing one of the same name there.
-                    fileInfo.MoveTo(Path.Combine(destinationpathWithtimestamp.ToString(), fileInfo.Name), true);
+                    fileInfo.MoveTo(Path.Combine(destinationpathWithtimestamp, fileInfo.Name), true);
                 }
                 Console.WriteLine(" File has been moved to path " + strDestinationPath);
                 Logger.WriteToFile("  File has been moved to path" + strDestinationPath);
