@@ -42,7 +42,7 @@ namespace BulkUploader
                 {
                     using (StreamWriter writer = new StreamWriter(logFile, true))
                     {
-                        writer.WriteLine(String.Format(text, DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss tt")));
+                        writer.WriteLine(text);
                         writer.Close();
                     }
                 }
